@@ -1,0 +1,21 @@
+#pragma warning disable 1591
+
+namespace AlsaVik
+{
+	[System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "12.3.99.85")]
+	public partial class Resource
+	{
+		public partial class Style
+		{
+			
+			static Style()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			private Style()
+			{
+			}
+		}
+	}
+}
+#pragma warning restore 1591
