@@ -136,6 +136,7 @@ public partial class MainPage : ContentPage
             message.To.Add(emailToken);
 
             await Microsoft.Maui.ApplicationModel.Communication.Email.Default.ComposeAsync(message);
+            return;
         }
 
         await Microsoft.Maui.ApplicationModel.Browser.Default.OpenAsync(uri, Microsoft.Maui.ApplicationModel.BrowserLaunchMode.External);

@@ -108,6 +108,7 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 
 		Assert.EndsWith("web: https://www.travel-portal.example/extranet/login.asp?s=other\nbrowser: https://www.travel-portal.example/OpenFileForm.asp?id=3\n", screens[4]);
 		Assert.EndsWith("browser: https://example.org/\n", screens[5]);
+		Assert.EndsWith("web: https://www.travel-portal.example/extranet/login.asp?s=other\nmail to ventas@travel-portal.example: \n", screens[6]);
 		Assert.EndsWith("web: https://www.travel-portal.example/extranet/login.asp?s=other\n", screens[^1]);
 	}
 
@@ -126,13 +127,14 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 	}
 
 	[Fact]
-	public void LoginLinksOpenSubView()
+	public void LoginLinksOpenSubViewOrTheBrowser()
 	{
-		var screens = Start("tap LinkRememberPassword\nback\ntap LinkRegister\n");
+		var screens = Start("tap LinkRememberPassword\nback\ntap LinkRegister\nback\ntap LinkPoliticaPrivacidad\n");
 
 		Assert.Equal("SubView] Recuperar contraseña\n  web: https://www.agency-portal.example/extranet/autolog.asp?r=FP&mobileapp=1\n", screens[1]);
 		Assert.StartsWith("LoginPage]", screens[2]);
 		Assert.Equal("SubView] Registro\n  web: https://www.agency-portal.example/extranet/autolog.asp?mobileapp=1\n", screens[3]);
+		Assert.EndsWith("browser: https://www.agency-portal.example/politica-privacidad--2\n", screens[4]);
 	}
 
 	[Fact]
