@@ -76,6 +76,7 @@ public class Phone : SynchronizationContext, IDispatcher, IDispatcherProvider, I
 	{
 		var page = shell.CurrentPage;
 		var view = words.Length > 1 ? page.FindByName(words[1]) : null;
+		var webView = page.GetVisualTreeDescendants().OfType<WebView>().FirstOrDefault();
 		switch (words[0])
 		{
 			case "type" when view is Entry entry:
@@ -84,8 +85,8 @@ public class Phone : SynchronizationContext, IDispatcher, IDispatcherProvider, I
 			case "tap" when view is Button button:
 				((IButtonController)button).SendClicked();
 				break;
-			case "go" when words.Length > 1:
-				Navigate(page.GetVisualTreeDescendants().OfType<WebView>().First(), words[1]);
+			case "go" when webView != null && words.Length > 1:
+				Navigate(webView, words[1]);
 				break;
 			case "back":
 				shell.SendBackButtonPressed();
