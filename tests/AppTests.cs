@@ -46,7 +46,7 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 {
 	const string SignIn = "type LoginEntryUsername agente\ntype LoginEntryPassword viaje\ntap LoginButtonSubmit\n";
 	const string SignOut = "go https://www.travel-portal.example/extranet/login.asp?s=close\n";
-	const string Portal = "https://www.travel-portal.example/app/inc_identificacion.asp?token=";
+	const string TokenPage = "https://www.travel-portal.example/app/inc_identificacion.asp?token=";
 	readonly string preferences = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
 
 	/// <summary>
@@ -75,7 +75,7 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 		var screens = Start(SignIn);
 		var saved = Saved();
 
-		Assert.Equal($"MainPage] \n  web: {Portal}{saved["Access-Token"]}\n", screens[^1]);
+		Assert.Equal($"MainPage] \n  web: {TokenPage}{saved["Access-Token"]}\n", screens[^1]);
 		Assert.Equal("agente", saved["Username"]);
 		Assert.Contains($"login agente: device {saved["FirebaseToken"]} registered", portal.Log("login agente"));
 	}
@@ -97,7 +97,7 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 	{
 		Start(SignIn);
 
-		Assert.Equal($"MainPage] \n  web: {Portal}{Saved()["Access-Token"]}\n", Start("")[0]);
+		Assert.Equal($"MainPage] \n  web: {TokenPage}{Saved()["Access-Token"]}\n", Start("")[0]);
 	}
 
 	[Fact]
@@ -118,7 +118,7 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 		var screens = Start(SignIn + SignOut + SignIn);
 
 		Assert.StartsWith("LoginPage]", screens[4]);
-		Assert.EndsWith($"web: {Portal}{Saved()["Access-Token"]}\n", screens[^1]);
+		Assert.EndsWith($"web: {TokenPage}{Saved()["Access-Token"]}\n", screens[^1]);
 
 		Assert.StartsWith("LoginPage]", Start(SignOut)[^1]);
 		var saved = Saved();
