@@ -88,7 +88,7 @@ public class AppTests(Portal portal) : IClassFixture<Portal>
 		Assert.Equal(2, screens.Count(screen => screen.EndsWith("alert: Parámetros de inicio de sesión inválidos. [Aceptar]\n")));
 		Assert.StartsWith("LoginPage]", screens[^1]);
 		Assert.Contains("(LoginButtonSubmit) Iniciar sesión\n", screens[^1]);
-		Assert.False(Saved().ContainsKey("Access-Token"));
+		Assert.Equal(["Firebase-Token"], Saved().Keys);
 		Assert.DoesNotContain("vacio", portal.Log("login refused: agente"));
 	}
 

@@ -65,14 +65,13 @@ public partial class LoginPage : ContentPage
         {
             User? loggedUser = AppController.LoginUser(userData);
 
-            Preferences.Set("Access-Token", loggedUser.AccessToken);
-            Preferences.Set("Username", loggedUser.Username);
-            Preferences.Set("FirebaseToken", loggedUser.FirebaseToken);
-
             this.Dispatcher.Dispatch(async () =>
             {
                 if (!string.IsNullOrEmpty(loggedUser?.AccessToken))
                 {
+                    Preferences.Set("Access-Token", loggedUser.AccessToken);
+                    Preferences.Set("Username", loggedUser.Username);
+                    Preferences.Set("FirebaseToken", loggedUser.FirebaseToken);
                     await Navigation.PopAsync();
                 }
                 else
