@@ -56,14 +56,11 @@ public partial class LoginPage : ContentPage
 
         string hashedPassword = GetHashedPassword(LoginEntryPassword.Text);
 
-        var username = LoginEntryUsername.Text;
-        var firesasToken = firebaseToken;
-
-        User userData = new User { Username = username, Password = hashedPassword, FirebaseToken = firesasToken };
+        User userData = new User { Username = LoginEntryUsername.Text, Password = hashedPassword, FirebaseToken = firebaseToken };
 
         await Task.Run(() =>
         {
-            User? loggedUser = AppController.LoginUser(userData);
+            User loggedUser = AppController.LoginUser(userData);
 
             this.Dispatcher.Dispatch(async () =>
             {
