@@ -35,16 +35,16 @@ public partial class MainPage : ContentPage
         else
         {
             // Obtener el token de acceso guardado y otros datos
-            string NewaccessToken = Preferences.Get("Access-Token", null);
-            string UsernameToken = Preferences.Get("Username", null);
-            string FirebaseToken = Preferences.Get("FirebaseToken", null);
+            string accessToken = Preferences.Get("Access-Token", null);
+            string username = Preferences.Get("Username", null);
+            string firebaseToken = Preferences.Get("FirebaseToken", null);
 
             // Only the access token decides. Username and FirebaseToken may still be null.
-            if (NewaccessToken == null)
+            if (accessToken == null)
             {
                 // Redirigir al login si no hay token guardado
-                var LoginPage = new LoginPage();
-                Navigation.PushAsync(LoginPage);
+                var loginPage = new LoginPage();
+                Navigation.PushAsync(loginPage);
                 return;
             }
 
@@ -52,15 +52,15 @@ public partial class MainPage : ContentPage
             // Only the token is restored, so Password stays empty.
             LoggedInUser = new User
             {
-                AccessToken = NewaccessToken,
-                Username = UsernameToken,
+                AccessToken = accessToken,
+                Username = username,
                 Password = "",
-                FirebaseToken = FirebaseToken
+                FirebaseToken = firebaseToken
             };
 
             // Si tenemos el token, cargamos la página web con el token
             if(!pageLoaded)
-                LoadPage(NewaccessToken);
+                LoadPage(accessToken);
         }
     }
 
@@ -79,10 +79,10 @@ public partial class MainPage : ContentPage
 
     private void DoLogout()
     {
-        string Username = Preferences.Get("Username", null);
-        string FirebaseToken = Preferences.Get("FirebaseToken", null);
+        string username = Preferences.Get("Username", null);
+        string firebaseToken = Preferences.Get("FirebaseToken", null);
 
-        AppController.LogoutUser(Username, FirebaseToken);
+        AppController.LogoutUser(username, firebaseToken);
     }
 
     /// <summary>
@@ -112,8 +112,8 @@ public partial class MainPage : ContentPage
                     pageLoaded = false;
                     LoggedInUser = null;
 
-                    var LoginPage = new LoginPage();
-                    await Navigation.PushAsync(LoginPage);
+                    var loginPage = new LoginPage();
+                    await Navigation.PushAsync(loginPage);
                 }
             }
 
@@ -125,7 +125,7 @@ public partial class MainPage : ContentPage
 
         if (e.Url.ToLower().StartsWith("mailto:"))
         {
-            var emailToken = e.Url.Substring(7);
+            var emailAddress = e.Url.Substring(7);
             var message = new Microsoft.Maui.ApplicationModel.Communication.EmailMessage
             {
                 Subject = "",
@@ -133,7 +133,7 @@ public partial class MainPage : ContentPage
                 BodyFormat = Microsoft.Maui.ApplicationModel.Communication.EmailBodyFormat.PlainText,
                 To = new List<string>()
             };
-            message.To.Add(emailToken);
+            message.To.Add(emailAddress);
 
             await Microsoft.Maui.ApplicationModel.Communication.Email.Default.ComposeAsync(message);
             return;
